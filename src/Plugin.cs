@@ -408,7 +408,7 @@ public sealed class Plugin : BaseUnityPlugin
     private void OnDisable() { if (Options != null) Detach(); }
     private void OnDestroy()
     {
-        Detach(); audio?.Dispose(); powerAudio?.Dispose(); harmony?.UnpatchSelf();
+        Detach(); audio?.Dispose(); powerAudio?.Dispose(); harmony?.UnpatchAll(harmony.Id);
         if (ReferenceEquals(Instance, this)) Instance = null;
     }
 }

@@ -1,6 +1,7 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
+using Dissonance;
 using DunGen;
 using GameNetcodeStuff;
 using HarmonyLib;
@@ -205,6 +206,117 @@ namespace Silence {
 		}
 		internal void Cancel() { Pending = false; DueAt = 0; }
 		internal const double Delay = 0.3;
+	}
+
+	internal enum EventPhase { Idle, Warning, Active, Cooldown }
+
+	internal sealed class Settings {
+		internal readonly ConfigEntry<bool> EnableMod, Natural, Movement, Voice, Sound, Logs, Hotkeys;
+		internal readonly ConfigEntry<float> Interval, Chance, MinDuration, MaxDuration, GraceMin, GraceMax, Cooldown, Threshold, Volume;
+		internal readonly ConfigEntry<string> SoundFile;
+
+		internal Settings(ConfigFile config) {
+			EnableMod = config.Bind("General", "EnableMod", true, "Turns the mod on or off.");
+			Natural = config.Bind("General", "Natural", true, "Lets the host start events by chance during a round.");
+			Logs = config.Bind("General", "Logs", false, "Logs blackout and detection details.");
+			Hotkeys = config.Bind("General", "Hotkeys", false, "Turns on the debug keys F6 to F12.");
+			Interval = config.Bind("Timing", "Interval", 25f, "Seconds between the host's chances of a natural event (1 to 3600).");
+			Chance = config.Bind("Timing", "Chance", 0.03f, "Chance of an event at each check (0 to 1).");
+			MinDuration = config.Bind("Timing", "MinDuration", 8f, "Shortest event in seconds (1 to 300).");
+			MaxDuration = config.Bind("Timing", "MaxDuration", 12f, "Longest event in seconds (1 to 300).");
+			GraceMin = config.Bind("Timing", "GraceMin", 1f, "Shortest grace in seconds after the lights go out (0 to 300).");
+			GraceMax = config.Bind("Timing", "GraceMax", 1.5f, "Longest grace in seconds after the lights go out (0 to 300).");
+			Cooldown = config.Bind("Timing", "Cooldown", 60f, "Seconds after an event before the next natural one (0 to 7200).");
+			Movement = config.Bind("Detection", "Movement", true, "Moving or jumping inside during an event kills.");
+			Voice = config.Bind("Detection", "Voice", true, "Being heard on the microphone inside during an event kills.");
+			Threshold = config.Bind("Detection", "Threshold", 0.02f, "Microphone amplitude that counts as heard (0.001 to 1).");
+			Sound = config.Bind("Audio", "Sound", true, "Plays the power-off and shh sounds.");
+			Volume = config.Bind("Audio", "Volume", 0.8f, "Volume of the sounds (0 to 1).");
+			SoundFile = config.Bind("Audio", "SoundFile", "shh.wav", "WAV or OGG file, relative to the plug-in's folder, played as the shh.");
+		}
+
+		internal static float Safe(float value, float fallback, float min, float max) {
+			return float.IsNaN(value) || float.IsInfinity(value) ? fallback : Math.Min(max, Math.Max(min, value));
+		}
+	}
+
+	internal sealed class ReactionWindow {
+		private const float MinStep = 0.005f;
+		private bool open;
+		private double lethalFrom;
+
+		// A client that sees the blackout late still gets the whole grace, but never past the end.
+		internal void Begin(double now, double start, double graceEnd, double end) {
+			lethalFrom = Math.Min(end, Math.Max(graceEnd, now + (graceEnd - start)));
+			open = true;
+		}
+
+		internal bool Lethal(double now, double end) => open && now >= lethalFrom && now < end;
+		internal void Reset() { open = false; }
+
+		// Pushed or sliding without input, or pressing into a wall, is not movement.
+		internal static bool Movement(bool input, float displacement, bool airborne) => airborne || (input && displacement > MinStep);
+
+		internal static double ChooseGrace(double min, double max, double duration, double random) {
+			return Math.Min(duration, Math.Min(min, max) + random * Math.Abs(max - min));
+		}
+	}
+
+	internal sealed class VoiceMonitor {
+		internal bool IsVoiceActive { get; private set; }
+		internal float Amplitude { get; private set; }
+		private DissonanceComms comms;
+		private bool armed;
+
+		internal void Bind(DissonanceComms module) { comms = module; }
+		internal void Arm() { armed = true; }
+		internal void Disarm() { armed = false; IsVoiceActive = false; Amplitude = 0f; }
+
+		internal bool Violates(float threshold) {
+			if (!armed || !comms) return false;
+			var state = comms.FindPlayer(comms.LocalPlayerName);
+			if (state == null) return false;
+			IsVoiceActive = state.IsSpeaking; Amplitude = state.Amplitude;
+			return IsVoiceActive && Amplitude >= threshold;
+		}
+	}
+
+	internal sealed class PowerOffAudio {
+		internal string Status => $"custom={(custom ? "poweroff.wav" : "none")}, vanilla={(vanilla ? vanilla.name : "not found")}, preview={(previewCustom ? "custom" : "vanilla")}";
+		private readonly Plugin plugin;
+		private readonly AudioSource source;
+		private AudioClip custom, vanilla;
+		private bool previewCustom;
+		private float nextSearch;
+
+		internal PowerOffAudio(Plugin owner) {
+			plugin = owner; source = owner.gameObject.AddComponent<AudioSource>(); source.playOnAwake = false;
+			source.loop = false; source.spatialBlend = 0f; source.panStereo = 0f; source.dopplerLevel = 0f; source.bypassReverbZones = true;
+		}
+
+		internal IEnumerator LoadCustom() {
+			string path = Path.Combine(Path.GetDirectoryName(plugin.Info.Location), "poweroff.wav");
+			if (!File.Exists(path)) yield break;
+			using var request = UnityWebRequestMultimedia.GetAudioClip(new Uri(path).AbsoluteUri, AudioType.WAV);
+			yield return request.SendWebRequest();
+			if (request.result == UnityWebRequest.Result.Success) custom = DownloadHandlerAudioClip.GetContent(request);
+			else plugin.Warn("Power-off sound skipped: " + request.error);
+		}
+
+		internal void Prepare() {
+			if (vanilla || Time.unscaledTime < nextSearch) return;
+			nextSearch = Time.unscaledTime + 1f;
+			var box = UnityEngine.Object.FindObjectOfType<BreakerBox>();
+			if (box) vanilla = box.switchPowerSFX;
+		}
+
+		internal void ResetCache() { vanilla = null; nextSearch = 0f; }
+		internal void Play() => Play(custom ? custom : vanilla);
+		internal void Preview() => Play(previewCustom ? custom : vanilla);
+		internal void CyclePreview() { previewCustom = !previewCustom; plugin.Log("Power-off preview: " + Status); }
+		internal void Stop() => source.Stop();
+		internal void Dispose() { source.Stop(); if (custom) UnityEngine.Object.Destroy(custom); UnityEngine.Object.Destroy(source); }
+		private void Play(AudioClip clip) { if (clip && plugin.Options.Sound.Value) source.PlayOneShot(clip, Settings.Safe(plugin.Options.Volume.Value, 0.8f, 0f, 1f)); }
 	}
 
 }
