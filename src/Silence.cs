@@ -216,23 +216,23 @@ namespace Silence {
 		internal readonly ConfigEntry<string> SoundFile;
 
 		internal Settings(ConfigFile config) {
-			EnableMod = config.Bind("General", "EnableMod", true, "Turns the mod on or off.");
-			Natural = config.Bind("General", "Natural", true, "Lets the host start events by chance during a round.");
+			EnableMod = config.Bind("General", "EnableMod", true, "Turns the mod on.");
+			Natural = config.Bind("General", "Natural", true, "The host starts events by chance.");
 			Logs = config.Bind("General", "Logs", false, "Logs blackout and detection details.");
-			Hotkeys = config.Bind("General", "Hotkeys", false, "Turns on the debug keys F6 to F12.");
-			Interval = config.Bind("Timing", "Interval", 25f, "Seconds between the host's chances of a natural event (1 to 3600).");
-			Chance = config.Bind("Timing", "Chance", 0.03f, "Chance of an event at each check (0 to 1).");
-			MinDuration = config.Bind("Timing", "MinDuration", 8f, "Shortest event in seconds (1 to 300).");
-			MaxDuration = config.Bind("Timing", "MaxDuration", 12f, "Longest event in seconds (1 to 300).");
-			GraceMin = config.Bind("Timing", "GraceMin", 1f, "Shortest grace in seconds after the lights go out (0 to 300).");
-			GraceMax = config.Bind("Timing", "GraceMax", 1.5f, "Longest grace in seconds after the lights go out (0 to 300).");
-			Cooldown = config.Bind("Timing", "Cooldown", 60f, "Seconds after an event before the next natural one (0 to 7200).");
-			Movement = config.Bind("Detection", "Movement", true, "Moving or jumping inside during an event kills.");
-			Voice = config.Bind("Detection", "Voice", true, "Being heard on the microphone inside during an event kills.");
-			Threshold = config.Bind("Detection", "Threshold", 0.02f, "Microphone amplitude that counts as heard (0.001 to 1).");
-			Sound = config.Bind("Audio", "Sound", true, "Plays the power-off and shh sounds.");
-			Volume = config.Bind("Audio", "Volume", 0.8f, "Volume of the sounds (0 to 1).");
-			SoundFile = config.Bind("Audio", "SoundFile", "shh.wav", "WAV or OGG file, relative to the plug-in's folder, played as the shh.");
+			Hotkeys = config.Bind("General", "Hotkeys", false, "Debug keys F6 to F12.");
+			Interval = config.Bind("Timing", "Interval", 25f, "Seconds between chances of an event.");
+			Chance = config.Bind("Timing", "Chance", 0.03f, "Chance of an event at each check.");
+			MinDuration = config.Bind("Timing", "MinDuration", 8f, "Shortest event, seconds.");
+			MaxDuration = config.Bind("Timing", "MaxDuration", 12f, "Longest event, seconds.");
+			GraceMin = config.Bind("Timing", "GraceMin", 1f, "Shortest grace, seconds.");
+			GraceMax = config.Bind("Timing", "GraceMax", 1.5f, "Longest grace, seconds.");
+			Cooldown = config.Bind("Timing", "Cooldown", 60f, "Seconds after an event before the next.");
+			Movement = config.Bind("Detection", "Movement", true, "Moving or jumping kills.");
+			Voice = config.Bind("Detection", "Voice", true, "Being heard kills.");
+			Threshold = config.Bind("Detection", "Threshold", 0.02f, "Microphone amplitude that is heard.");
+			Sound = config.Bind("Audio", "Sound", true, "Plays the sounds.");
+			Volume = config.Bind("Audio", "Volume", 0.8f, "Volume of the sounds.");
+			SoundFile = config.Bind("Audio", "SoundFile", "shh.wav", "Shh sound, relative to the plug-in's folder.");
 		}
 
 		internal static float Safe(float value, float fallback, float min, float max) {

@@ -15,8 +15,7 @@ namespace BepInEx {
 	public sealed class BepInPlugin : Attribute {
 		public string GUID { get; }
 		public string Name { get; }
-		public string Version { get; }
-		public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+		public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
 	}
 
 	public sealed class PluginInfo {

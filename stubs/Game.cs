@@ -84,7 +84,7 @@ namespace Stubs {
 		public GameObject Root = new("Environment");
 		public NetworkManager Network = null!;
 		public StartOfRound Round = null!;
-		public PlayerControllerB Local = null!, Other = null!;
+		public PlayerControllerB Local = null!;
 		public VoicePlayerState Voice = new() { Name = "Player0" };
 		public List<Light> Interior = new(), Untouched = new();
 
@@ -116,7 +116,7 @@ namespace Stubs {
 			start.voiceChatModule = Add<DissonanceComms>("DissonanceSetup", root);
 			start.voiceChatModule.LocalPlayerName = world.Voice.Name;
 			start.voiceChatModule.Players.Add(world.Voice);
-			start.allPlayerScripts = new[] { world.Local = Player("Player0", root), world.Other = Player("Player1", root) };
+			start.allPlayerScripts = new[] { world.Local = Player("Player0", root), Player("Player1", root) };
 			world.Local.IsOwner = true;
 			start.playerRagdolls.Add(Child("PlayerRagdoll", root));
 			start.playerRagdolls.Add(Child("PlayerRagdollHeadBurst", root));

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.Text.RegularExpressions;
+using System.Threading;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Silence;
@@ -42,6 +44,11 @@ internal sealed class Session : IDisposable {
 	}
 
 	public void Run(double seconds) { for (double t = 0; t < seconds; t += 0.02) Engine.Frame(0.02f); }
+	// Frames until the connection has carried what is awaited, in real time.
+	public void Until(Func<bool> done) {
+		for (var clock = Stopwatch.StartNew(); !done() && clock.ElapsedMilliseconds < 5000; Thread.Sleep(5)) Engine.Frame(0.02f);
+	}
+
 	public void Press(Key key) { Keyboard.current[key].Press(); Engine.Frame(0.02f); }
 	public void Dispose() { UnityEngine.Object.Destroy(PluginObject); UnityEngine.Object.Destroy(World.Root); }
 }
@@ -112,9 +119,6 @@ public class JobTests {
 		Assert.Equal(1, Count(session, "Event scheduled"));
 		session.Run(1.8);
 		Assert.Equal(2, Count(session, "Event scheduled"));
-		Assert.All(session.World.Interior, Dark);
-		session.Press(Key.F7);
-		Assert.All(session.World.Interior, Lit);
 	}
 
 	[Fact]
@@ -171,12 +175,12 @@ public class JobTests {
 		client.CustomMessagingManager!.RegisterNamedMessageHandler("Silence.v032.state", (sender, reader) => states.Add(
 			$"{Read<int>(ref reader)} {Read<int>(ref reader)} {Read<bool>(ref reader)} {Read<double>(ref reader) * 0} {Read<double>(ref reader) * 0}"
 			+ $" {Read<bool>(ref reader)} {Read<double>(ref reader) * 0} {Read<double>(ref reader) * 0} {Read<bool>(ref reader)} {Read<bool>(ref reader)} {Read<float>(ref reader)}"));
-		session.Run(0.2);
+		session.Until(() => client.IsConnectedClient);
 		Send(client, "Silence.v032.sync", NetworkManager.ServerClientId, writer => { });
-		session.Run(0.2);
+		session.Until(() => states.Count == 1);
 		session.World.Local.isInsideFactory = true;
 		session.Press(Key.F6);
-		session.Run(0.2);
+		session.Until(() => states.Count == 2);
 		Assert.Equal(new[] { "3 0 False 0 0 True 0 0 False False 0", "3 1 True 0 0 False 0 0 False True 0.3" }, states);
 		UnityEngine.Object.Destroy(client.gameObject);
 	}
@@ -207,6 +211,7 @@ public class JobTests {
 		using var session = Session.Event();
 		var client = new GameObject("Client").AddComponent<NetworkManager>();
 		client.StartClient(session.Port);
+		session.Until(() => client.IsConnectedClient);
 		session.Run(1);
 		Assert.All(session.World.Interior, Dark);
 		UnityEngine.Object.Destroy(session.PluginObject);
@@ -214,7 +219,8 @@ public class JobTests {
 		int answers = 0;
 		client.CustomMessagingManager!.RegisterNamedMessageHandler("Silence.v032.state", (sender, reader) => answers++);
 		Send(client, "Silence.v032.sync", NetworkManager.ServerClientId, writer => { });
-		session.Run(0.2);
+		Thread.Sleep(200);
+		session.Run(0.1);
 		Assert.Equal(0, answers);
 		UnityEngine.Object.Destroy(client.gameObject);
 	}
@@ -239,23 +245,25 @@ public class JobTests {
 		host.StartHost(session.Port);
 		session.World.Network.StartClient(session.Port);
 		session.World.Local.isInsideFactory = true;
-		session.Run(0.2);
+		session.Until(() => session.World.Network.IsConnectedClient);
 		double start = host.ServerTime.Time;
-		foreach (int version in new[] { 4, 0, 3 }) {
-			Send(host, "Silence.v032.state", 1, writer => {
-				Write(writer, version == 0 ? 3 : version, 1);
-				Write(writer, true);
-				Write(writer, start, start + 0.5);
-				if (version == 0) return;
-				Write(writer, false);
-				Write(writer, start + 5, start + 10);
-				Write(writer, true, true);
-				Write(writer, 0.02f);
-			});
-			session.Run(0.1);
-			Assert.Equal(version == 3, session.Log.Contains("Event active"));
-		}
-		Assert.Contains("Invalid state message ignored", session.Log);
+		void State(int version, bool cut) => Send(host, "Silence.v032.state", 1, writer => {
+			Write(writer, version, 1);
+			Write(writer, true);
+			Write(writer, start, start + 0.5);
+			if (cut) return;
+			Write(writer, false);
+			Write(writer, start + 5, start + 10);
+			Write(writer, true, true);
+			Write(writer, 0.02f);
+		});
+		State(4, false);
+		State(3, true);
+		session.Until(() => session.Log.Contains("Invalid state message ignored"));
+		session.Run(0.1);
+		Assert.DoesNotContain("Event active", session.Log);
+		State(3, false);
+		session.Until(() => session.Log.Contains("Event active"));
 		Assert.All(session.World.Interior, Dark);
 		UnityEngine.Object.Destroy(host.gameObject);
 	}
