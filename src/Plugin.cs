@@ -309,19 +309,17 @@ public sealed class Plugin : BaseUnityPlugin
         if (messaging == null) return;
         using FastBufferWriter writer = new(64, Allocator.Temp, -1);
         int version = 3;
-        writer.WriteValueSafe(ref version);
-        int revision = timeline.Revision;
-        writer.WriteValueSafe(ref revision);
-        bool fixedEvent = timeline.Scheduled;
-        writer.WriteValueSafe(ref fixedEvent);
-        double value = timeline.Start; writer.WriteValueSafe(ref value);
-        value = timeline.GraceEnd; writer.WriteValueSafe(ref value);
-        writer.WriteValueSafe(ref snapshot);
-        value = timeline.End; writer.WriteValueSafe(ref value);
-        value = timeline.CooldownEnd; writer.WriteValueSafe(ref value);
-        writer.WriteValueSafe(ref detectionMovement);
-        writer.WriteValueSafe(ref detectionVoice);
-        writer.WriteValueSafe(ref voiceThreshold);
+        writer.WriteValueSafe(version);
+        writer.WriteValueSafe(timeline.Revision);
+        writer.WriteValueSafe(timeline.Scheduled);
+        writer.WriteValueSafe(timeline.Start);
+        writer.WriteValueSafe(timeline.GraceEnd);
+        writer.WriteValueSafe(snapshot);
+        writer.WriteValueSafe(timeline.End);
+        writer.WriteValueSafe(timeline.CooldownEnd);
+        writer.WriteValueSafe(detectionMovement);
+        writer.WriteValueSafe(detectionVoice);
+        writer.WriteValueSafe(voiceThreshold);
         messaging.SendNamedMessage(StateMessage, id, writer, NetworkDelivery.ReliableSequenced);
     }
 

@@ -140,7 +140,10 @@ namespace Unity.Netcode {
 	public struct FastBufferWriter : IDisposable {
 		private readonly MemoryStream buffer;
 		public FastBufferWriter(int size, Allocator allocator, int maxSize = -1) => buffer = new MemoryStream(size);
-		public void WriteValueSafe<T>(ref T value) where T : unmanaged => buffer.Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref value, 1)));
+		public void WriteValueSafe<T>(in T value) where T : unmanaged {
+			T copy = value;
+			buffer.Write(MemoryMarshal.AsBytes(MemoryMarshal.CreateSpan(ref copy, 1)));
+		}
 		internal byte[] ToArray() => buffer.ToArray();
 		public void Dispose() => buffer.Dispose();
 	}

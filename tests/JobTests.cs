@@ -68,7 +68,7 @@ public class JobTests {
 	}
 
 	private static void Write<T>(FastBufferWriter writer, params T[] values) where T : unmanaged {
-		foreach (T value in values) { T copy = value; writer.WriteValueSafe(ref copy); }
+		foreach (T value in values) writer.WriteValueSafe(value);
 	}
 
 	private static T Read<T>(ref FastBufferReader reader) where T : unmanaged { reader.ReadValueSafe(out T value); return value; }
