@@ -329,14 +329,14 @@ public sealed class Plugin : BaseUnityPlugin
         try
         {
             reader.ReadValueSafe(out int version); reader.ReadValueSafe(out int newRevision);
-            reader.ReadValueSafe(out bool fixedEvent);
-            reader.ReadValueSafe(out double start); reader.ReadValueSafe(out double newGrace);
+            reader.ReadValueSafe(out bool scheduled);
+            reader.ReadValueSafe(out double start); reader.ReadValueSafe(out double graceEnd);
             reader.ReadValueSafe(out bool snapshot);
             reader.ReadValueSafe(out double end); reader.ReadValueSafe(out double cooldownEnd);
             reader.ReadValueSafe(out bool movement); reader.ReadValueSafe(out bool heard);
             reader.ReadValueSafe(out float threshold);
             if (version != 3) return;
-            if (!timeline.Accept(newRevision, fixedEvent, start, end, cooldownEnd, newGrace)) return;
+            if (!timeline.Accept(newRevision, scheduled, start, end, cooldownEnd, graceEnd)) return;
             detectionMovement = movement;
             detectionVoice = heard;
             voiceThreshold = Settings.Safe(threshold, 0.02f, 0.001f, 1f);
