@@ -1,17 +1,13 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using BepInEx;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.Networking;
-using Object = UnityEngine.Object;
 
 namespace Silence;
 

@@ -1,17 +1,12 @@
-using BepInEx;
 using BepInEx.Configuration;
-using BepInEx.Logging;
 using Dissonance;
 using DunGen;
 using GameNetcodeStuff;
-using HarmonyLib;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
-using Unity.Netcode;
 using UnityEngine;
-using UnityEngine.Events;
 using UnityEngine.Networking;
 
 namespace Silence {

@@ -203,10 +203,6 @@ namespace UnityEngine.SceneManagement {
 	public struct Scene { public bool isLoaded; }
 }
 
-namespace UnityEngine.Events {
-	public delegate void UnityAction();
-}
-
 namespace UnityEngine.InputSystem {
 	public enum Key { F6, F7, F8, F9, F10, F11, F12 }
 
