@@ -53,7 +53,7 @@ internal sealed class Session : IDisposable {
 	public void Dispose() { UnityEngine.Object.Destroy(PluginObject); UnityEngine.Object.Destroy(World.Root); }
 }
 
-public class JobTests {
+public class PluginTests {
 	private const string Killed = "[Game] Player0 killed: cause=Unknown, deathAnimation=1";
 	private static readonly string ConfigPath = Path.Combine("BepInEx", "config", "local.silence.cfg");
 	private static void Dark(Light light) => Assert.Equal((0f, 0), (light.intensity, light.cullingMask));
